@@ -312,9 +312,9 @@ namespace WelneLor.Data
         {
             try
             {
-                // Open is called directly, so on a connection that is already open it throws and
-                // the result is false.
-                Connection.Open();
+                // Opens through OpenConnection, so a connection that is already open also tests
+                // true.
+                OpenConnection();
                 return true;
             }
             catch
