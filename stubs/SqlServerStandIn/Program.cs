@@ -82,6 +82,7 @@ public class Server
             }
             catch (IOException)
             {
+                // The client closed the connection.
             }
         }
     }
